@@ -11,7 +11,7 @@ public sealed record ManagedAgent
     public AgentIdentity Identity { get; set; } = new();
     public DateTimeOffset QueriedAt { get; set; } = DateTimeOffset.UtcNow;
     public string Source { get; init; } = "panel";
-    public string TemplateVersion { get; set; } = OpenClawConfigService.VersionInProtocol;
+    public string TemplateVersion { get; set; } = TemplateService.Version;
     public Dictionary<string, string> SavedHashes { get; set; } = new();
     public Dictionary<string, string> AppliedHashes { get; set; } = new();
     public string ApplyStatus { get; set; } = "已保存，待重新加载";

@@ -22,7 +22,7 @@ public sealed partial class AgentService
             // Also refuses an existing account with the same tenant and username under another
             // key, so one identity is never added twice.
             if (Directory.Exists(workspace) || File.Exists(workspace) || OpenClawAdapter.Accounts(root).ContainsKey(key) ||
-                OpenClawAdapter.Agents(root).Any(a => a.Id == key) || OpenClawAdapter.Bindings(root).Any(b => b.AccountKey == key) ||
+                OpenClawAdapter.Agents(root).Any(a => a.AgentId == key) || OpenClawAdapter.Bindings(root).Any(b => b.AccountKey == key) ||
                 ReadRegistry().Agents.Any(a => a.AgentId == key) ||
                 OpenClawAdapter.Accounts(root).Any(p => p.Value?["tenantGuid"]?.ToString() == identity.TenantGuid && p.Value?["username"]?.ToString() == identity.Username))
                 throw new ManagerException("身份、账户、binding 或工作区已存在。请刷新列表或检查冲突。");
@@ -41,7 +41,7 @@ public sealed partial class AgentService
                 await tx.StepAsync("写入账户与创建智能体", async () =>
                 {
                     await Adapter.PatchAsync(patch);
-                    await Adapter.RunAsync("agents", "add", key, "--workspace", workspace, "--bind", "mirabex:" + key, "--non-interactive", "--json");
+                    await Adapter.RunAsync("agents", "add", key, "--workspace", workspace, "--bind", "rscomchat:" + key, "--non-interactive", "--json");
                     // Records the files the CLI just created in the new workspace so rollback can
                     // remove them.
                     tx.CaptureCreatedFiles();
@@ -214,7 +214,7 @@ public sealed partial class AgentService
                 {
                     var value = OpenClawAdapter.ParseOutput(await Adapter.RunAsync("agents", "delete", id, "--force", "--json"));
                     if (HasFailures(value["failed"]) || HasFailures(value["purgeFailed"])) throw new ManagerException("原生删除报告部分失败，正在恢复备份。");
-                    if (OpenClawAdapter.Agents(Adapter.ReadConfig()).Any(a => a.Id == id) || Directory.Exists(workspace)) throw new ManagerException("智能体或工作区尚未完全删除。");
+                    if (OpenClawAdapter.Agents(Adapter.ReadConfig()).Any(a => a.AgentId == id) || Directory.Exists(workspace)) throw new ManagerException("智能体或工作区尚未完全删除。");
                     // Matching the quoted id in the raw JSON output confirms the agent no longer
                     // appears anywhere in the native list.
                     if (OpenClawAdapter.ParseOutput(await Adapter.RunAsync("agents", "list", "--bindings", "--json")).ToJsonString().Contains($"\"{id}\"", StringComparison.Ordinal)) throw new ManagerException("原生列表仍存在该智能体。");
@@ -226,7 +226,7 @@ public sealed partial class AgentService
                     OpenClawAdapter.EnsureAccountCanBeRemoved(Adapter.ReadConfig(), root, record.AccountKey);
                     // The account key is JSON-quoted so the config path stays valid whatever
                     // characters the key contains.
-                    var path = "channels.mirabex.accounts[" + JsonSerializer.Serialize(record.AccountKey) + "]";
+                    var path = "channels.rscomchat.accounts[" + JsonSerializer.Serialize(record.AccountKey) + "]";
                     await Adapter.RunAsync("config", "unset", path);
                     if (OpenClawAdapter.Accounts(Adapter.ReadConfig()).ContainsKey(record.AccountKey)) throw new ManagerException("账户清理失败。");
                 });

@@ -56,7 +56,7 @@ public sealed partial class AgentService : IDisposable
             // The name is derived from a hash of the lower-cased config path, so two panels
             // pointing at the same config collide regardless of path casing; "Local\" scopes it to
             // the current session.
-            var created = new Semaphore(1, 1, "Local\\DrabeNor-" + Files.HashText(Adapter.ConfigPath.ToLowerInvariant()));
+            var created = new Semaphore(1, 1, OperatingSystem.IsWindows() ? "Local\\DrabeNor-" + Files.HashText(Adapter.ConfigPath.ToLowerInvariant()) : null);
             // Zero timeout: a second instance fails at once instead of blocking.
             if (!created.WaitOne(0))
             {
@@ -98,7 +98,7 @@ public sealed partial class AgentService : IDisposable
         Files.NoLinks(record.Workspace);
         var current = agent["workspace"]?.ToString() ?? "";
         if (current.Length == 0 || !Files.Expand(current).Equals(Path.GetFullPath(record.Workspace), StringComparison.OrdinalIgnoreCase)) throw new ManagerException("工作区与管理记录不一致，禁止写入。");
-        if (OpenClawAdapter.Agents(root).Any(a => a.Id != record.AgentId && a.Agent["workspace"] is { } w && Files.Expand(w.ToString()).Equals(record.Workspace, StringComparison.OrdinalIgnoreCase)))
+        if (OpenClawAdapter.Agents(root).Any(a => a.AgentId != record.AgentId && a.Agent["workspace"] is { } w && Files.Expand(w.ToString()).Equals(record.Workspace, StringComparison.OrdinalIgnoreCase)))
             throw new ManagerException("工作区被其他智能体共用，禁止写入。");
     }
     /// <summary>
@@ -121,7 +121,7 @@ public sealed partial class AgentService : IDisposable
         // skipped.
         foreach (var binding in bindings.GroupBy(b => b.AgentId))
         {
-            var agents = OpenClawAdapter.Agents(root).Where(a => a.Id == binding.Key).ToList();
+            var agents = OpenClawAdapter.Agents(root).Where(a => a.AgentId == binding.Key).ToList();
             if (agents.Count != 1) continue;
             // With more than one binding for an agent the account key is empty, so the account
             // lookup below finds nothing and the account fields fall back to defaults.

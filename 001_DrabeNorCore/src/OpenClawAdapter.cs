@@ -178,9 +178,9 @@ public sealed class OpenClawAdapter
             }
         }
     }
-    public static List<(string AgentId,string Key)> Bindings(JsonObject root)
+    public static List<(string AgentId,string AccountKey)> Bindings(JsonObject root)
         =>AccountBindings(root).Select(binding=>(binding.AgentId,binding.Key)).Distinct().ToList();
-    public static (JsonObject Agent,JsonObject Account) Locate(JsonObject root,string id,string key,bool exclusive)
+    public static (JsonObject Agent,JsonObject Credential) Locate(JsonObject root,string id,string key,bool exclusive=true)
     {
         var agents=Agents(root).Where(a=>a.AgentId==id).ToList();var bindings=Bindings(root);
         if(agents.Count!=1||key is ""or "*" or "default" ||root["channels"]?["rscomchat"]?["accounts"] is not JsonObject allAccounts||allAccounts[key] is not JsonObject account||bindings.Count(b=>b.AgentId==id)!=1||!bindings.Contains((id,key))) throw new ManagerException("智能体、binding 与账户关系不唯一，禁止修改。");

@@ -9,7 +9,7 @@ public sealed record ClawConfigurationRow(ClawSetting Value, bool Loaded)
 {
     public string Current => Loaded ? Value.CurrentValue : "尚未读取";
     public string CurrentSummary => Compact(Current);
-    public string RecommendedSummary => Value.Id is ClawSettingId.BrowserRequestTimeout or ClawSettingId.BrowserNavigationTimeout
+    public string RecommendedSummary => Value.Id is ClawSettingId.TypeResets or ClawSettingId.ChannelResets
         ? (Loaded && Value.CurrentValue.Contains("没有覆盖项", StringComparison.Ordinal)
             ? "无覆盖项，无需修改"
             : "已有各项 mode = none")

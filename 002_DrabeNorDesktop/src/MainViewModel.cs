@@ -79,7 +79,7 @@ public sealed class MainViewModel : Bindable, IDisposable
         {
             var r = Row(p); if (!r.CanAdopt) throw new ManagerException("此记录不能安全纳入管理。");
             if (await owner.ConfirmAsync("纳入管理", "将在线验证现有令牌，同步身份并迁移工作区 .env。工作区 Markdown 保持原内容。") == MessageBoxResult.OK)
-            { await Service.SynchronizeAsync(r.AgentId); await ReloadRowsAsync(); Status = "已纳入管理，待重新加载。"; }
+            { await Service.SynchronizeAsync(r.AgentId, adopt: true); await ReloadRowsAsync(); Status = "已纳入管理，待重新加载。"; }
         }, () => CanModify);
         DeleteCommand = Command(async p =>
         {
