@@ -136,8 +136,7 @@ public class AgentJobTests
         Assert.Equal("插件运行时校验失败。", error.Message);
         Assert.Equal(before, installation.Snapshot());
         Assert.Empty(Directory.GetDirectories(installation.StateDir));
-        var journal = Directory.GetFiles(installation.Service.DataDirectory, "journal.json", SearchOption.AllDirectories);
-        Assert.Equal("rolledBack", Json.Read<TransactionJournal>(File.ReadAllText(Assert.Single(journal))).Status);
+        Assert.Equal("rolledBack", Assert.Single(installation.Journals()).Status);
         Assert.Empty(installation.Service.RecoveryIssues);
     }
 }

@@ -100,6 +100,10 @@ public sealed class Installation : IDisposable
     public Dictionary<string, string> Snapshot() => Directory.EnumerateFiles(StateDir, "*", SearchOption.AllDirectories)
         .Where(f => Path.GetFileName(f) != "gateway.json").ToDictionary(f => f, File.ReadAllText);
 
+    public List<TransactionJournal> Journals() => Directory.Exists(Service.DataDirectory)
+        ? Directory.GetFiles(Service.DataDirectory, "journal.json", SearchOption.AllDirectories).Select(f => Json.Read<TransactionJournal>(File.ReadAllText(f))).ToList()
+        : [];
+
     public void Dispose()
     {
         Service?.Dispose();
