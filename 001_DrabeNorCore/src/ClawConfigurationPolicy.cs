@@ -62,7 +62,7 @@ public static class ClawConfigurationPolicy
         {
             case ClawSettingId.SessionReset:
                 if (current is not null and not JsonObject) error = path + " 应为对象。";
-                met = current?["mode"] is JsonValue mode && mode.GetValueKind() == JsonValueKind.String && mode.GetValue<string>() == "none";
+                met = (current as JsonObject)?["mode"] is JsonValue mode && mode.GetValueKind() == JsonValueKind.String && mode.GetValue<string>() == "none";
                 recommended = new JsonObject { ["mode"] = "none" };
                 break;
             case ClawSettingId.DirectScope:

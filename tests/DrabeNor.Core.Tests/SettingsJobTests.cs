@@ -56,15 +56,15 @@ public class SettingsJobTests
     [Fact]
     public async Task WrongTypeKeepsApplyAllOutButOthersApplyOneByOne()
     {
-        using var installation = await StartAsync("{}", """{"deny":"gateway"}""");
+        using var installation = await StartAsync("""{"reset":"daily"}""", """{"deny":"gateway"}""");
         var snapshot = installation.Service.ReadClawConfiguration();
-        var denied = snapshot.Items.Single(i => i.Id == ClawSettingId.DeniedTools);
-        Assert.Equal(("tools.deny 应为字符串数组。", false), (denied.Error, denied.CanApply));
+        Assert.Equal(["session.reset 应为对象。", "", "", "", "tools.deny 应为字符串数组。"], snapshot.Items.Select(i => i.Error));
+        Assert.False(snapshot.Items[^1].CanApply);
         var before = installation.Snapshot();
         await Assert.ThrowsAsync<ManagerException>(() => installation.Service.ApplyClawConfigurationAsync(snapshot.ConfigHash));
         Assert.Equal(before, installation.Snapshot());
-        Assert.True(await installation.Service.ApplyClawConfigurationAsync(snapshot.ConfigHash, ClawSettingId.SessionReset));
-        Assert.Equal("none", (string?)installation.ReadConfig()["session"]!["reset"]!["mode"]);
+        Assert.True(await installation.Service.ApplyClawConfigurationAsync(snapshot.ConfigHash, ClawSettingId.DirectScope));
+        Assert.Equal("per-account-channel-peer", (string?)installation.ReadConfig()["session"]!["dmScope"]);
     }
 
     [Fact]
