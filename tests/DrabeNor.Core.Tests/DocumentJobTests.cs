@@ -23,7 +23,7 @@ public class DocumentJobTests : IAsyncLifetime
     private List<DocumentDraft> Load() => installation.Service.Templates.Load(installation.Service.GetManaged(id));
 
     [Fact]
-    public async Task CompareMergeAndSaveWithTheDocumentsNewline()
+    public async Task CompareMergeFullTemplateRevertAndSave()
     {
         var user = Path.Combine(installation.StateDir, "workspace-mirabex-" + id, "USER.md");
         File.WriteAllText(user, "# 主人\r\n\r\n- 姓名：旧名字\r\n\r\n我的补充\r\n");
@@ -37,23 +37,18 @@ public class DocumentJobTests : IAsyncLifetime
         draft.Draft = DocumentDiff.Merge(draft.Draft, blocks[0], draft.Newline);
         Assert.Equal("# 主人\r\n\r\n- 姓名：王五\r\n- 账号：wangwu\r\n- 部门：（ID：）\r\n- 职位：\r\n\r\n我的补充\r\n", draft.Draft);
         Assert.True(draft.Dirty);
+        // The full template of AGENTS.md is what the add saved, and a reverted draft is clean: only USER.md is written.
+        drafts[0].Draft = drafts[1].Draft = "本地改写";
+        drafts[0].AdoptTemplate();
+        drafts[1].Revert();
+        Assert.Equal([false, false], drafts.Take(2).Select(d => d.Dirty));
+        var agents = File.GetLastWriteTimeUtc(drafts[0].Path);
         await installation.Service.SaveDocumentsAsync(id, drafts);
+        Assert.Equal(agents, File.GetLastWriteTimeUtc(drafts[0].Path));
         Assert.Equal(draft.Draft, File.ReadAllText(user));
         Assert.Equal((draft.Draft, Files.Hash(user), false), (draft.Saved, draft.OriginalHash, draft.Dirty));
         Assert.Equal(Files.Hash(user), installation.Service.GetManaged(id).SavedHashes["USER.md"]);
         Assert.Equal("已保存，待重新加载", Load()[2].Status);
-    }
-
-    [Fact]
-    public void FullTemplateAndRevertChangeOnlyTheDraft()
-    {
-        var draft = Load()[0];
-        draft.Draft = "本地改写";
-        draft.AdoptTemplate();
-        Assert.Equal(draft.Template, draft.Draft);
-        draft.Draft = "本地改写";
-        draft.Revert();
-        Assert.False(draft.Dirty);
     }
 
     [Fact]
