@@ -49,6 +49,8 @@ public static class ClawConfigurationPolicy
         _ => ("tools", "deny", "禁用工具"),
     };
 
+    private static bool IsText(JsonNode? node) => node is JsonValue value && value.GetValueKind() == JsonValueKind.String;
+
     private static (ClawSetting Setting, JsonNode Recommended) Evaluate(JsonObject root, ClawSettingId id)
     {
         var (section, key, title) = Describe(id);
@@ -62,11 +64,11 @@ public static class ClawConfigurationPolicy
         {
             case ClawSettingId.SessionReset:
                 if (current is not null and not JsonObject) error = path + " 应为对象。";
-                met = (current as JsonObject)?["mode"] is JsonValue mode && mode.GetValueKind() == JsonValueKind.String && mode.GetValue<string>() == "none";
+                met = IsText((current as JsonObject)?["mode"]) && current!["mode"]!.GetValue<string>() == "none";
                 recommended = new JsonObject { ["mode"] = "none" };
                 break;
             case ClawSettingId.DirectScope:
-                var isText = current is JsonValue value && value.GetValueKind() == JsonValueKind.String;
+                var isText = IsText(current);
                 if (current is not null && !isText) error = path + " 应为字符串。";
                 met = isText && current!.GetValue<string>() == DirectScope;
                 recommended = DirectScope;
@@ -88,7 +90,7 @@ public static class ClawConfigurationPolicy
                 break;
             default:
                 var list = current as JsonArray;
-                if (current is not null && (list is null || list.Any(t => t is not JsonValue v || v.GetValueKind() != JsonValueKind.String))) { error = path + " 应为字符串数组。"; list = null; }
+                if (current is not null && (list is null || list.Any(t => !IsText(t)))) { error = path + " 应为字符串数组。"; list = null; }
                 met = error.Length == 0 && list?.Any(t => t!.GetValue<string>() == "gateway") == true;
                 var denied = new JsonArray();
                 foreach (var tool in list ?? []) denied.Add(tool!.DeepClone());
