@@ -27,7 +27,7 @@ public sealed class TemplateService(string directory)
         var rendered = Render(record.Identity, record.Workspace);
         return Names.Select(name =>
         {
-            var draft = new DocumentDraft(record) { Name = name, Path = Path.Combine(record.Workspace, name), Template = rendered[name] };
+            var draft = new DocumentDraft { Name = name, Path = Path.Combine(record.Workspace, name), Template = rendered[name] };
             try
             {
                 Files.NoLinks(draft.Path);
@@ -48,7 +48,7 @@ public sealed class TemplateService(string directory)
 /// One workspace document as loaded: the saved text, the draft being edited and the rendered
 /// template it can be compared with.
 /// </summary>
-public sealed class DocumentDraft(ManagedAgent record)
+public sealed class DocumentDraft
 {
     public string Name { get; init; } = "";
     public string Path { get; init; } = "";
@@ -62,9 +62,8 @@ public sealed class DocumentDraft(ManagedAgent record)
 
     public string Status => Error.Length > 0 ? "无法读取"
         : OriginalHash.Length == 0 ? "缺失"
-        : record.AppliedHashes.GetValueOrDefault(Name) == OriginalHash ? "已生效"
-        : record.SavedHashes.GetValueOrDefault(Name) == OriginalHash ? "已保存，待重新加载"
-        : "未经面板保存";
+        : Files.Normalize(Saved) == Files.Normalize(Template) ? "与模板一致"
+        : "与模板不同";
 
     public void AdoptTemplate() => Draft = Template;
 

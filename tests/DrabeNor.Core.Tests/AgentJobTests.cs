@@ -40,7 +40,7 @@ public class AgentJobTests
         Assert.Equal(workspace, installation.Service.GetManaged(id).Workspace);
         var row = Assert.Single(await installation.Service.ListAsync());
         Assert.True(row.Managed);
-        Assert.Contains("AGENTS.md 已保存，待重新加载", row.Documents);
+        Assert.Contains("AGENTS.md 与模板一致", row.Documents);
     }
 
     [Fact]
@@ -121,7 +121,6 @@ public class AgentJobTests
         var record = installation.Service.GetManaged(id);
         Assert.Equal("Gateway 已重新加载；已有会话需另行确认", record.ApplyStatus);
         Assert.Equal(record.SavedHashes, record.AppliedHashes);
-        Assert.All(installation.Service.Templates.Load(record), d => Assert.Equal("已生效", d.Status));
     }
 
     [Fact]

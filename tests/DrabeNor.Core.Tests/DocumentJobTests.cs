@@ -27,9 +27,10 @@ public class DocumentJobTests : IAsyncLifetime
     {
         var user = Path.Combine(installation.StateDir, "workspace-mirabex-" + id, "USER.md");
         File.WriteAllText(user, "# 主人\r\n\r\n- 姓名：旧名字\r\n\r\n我的补充\r\n");
+        File.AppendAllText(Path.Combine(Path.GetDirectoryName(user)!, "IDENTITY.md"), "本地行\n");
         var drafts = Load();
         Assert.Equal(["AGENTS.md", "IDENTITY.md", "USER.md"], drafts.Select(d => d.Name));
-        Assert.Equal(["已保存，待重新加载", "已保存，待重新加载", "未经面板保存"], drafts.Select(d => d.Status));
+        Assert.Equal(["与模板一致", "与模板不同", "与模板不同"], drafts.Select(d => d.Status));
         var draft = drafts[2];
         Assert.Equal("\r\n", draft.Newline);
         var blocks = DocumentDiff.Calculate(draft.Draft, draft.Template);
@@ -37,18 +38,20 @@ public class DocumentJobTests : IAsyncLifetime
         draft.Draft = DocumentDiff.Merge(draft.Draft, blocks[0], draft.Newline);
         Assert.Equal("# 主人\r\n\r\n- 姓名：王五\r\n- 账号：wangwu\r\n- 部门：（ID：）\r\n- 职位：\r\n\r\n我的补充\r\n", draft.Draft);
         Assert.True(draft.Dirty);
-        // The full template of AGENTS.md is what the add saved, and a reverted draft is clean: only USER.md is written.
-        drafts[0].Draft = drafts[1].Draft = "本地改写";
-        drafts[0].AdoptTemplate();
-        drafts[1].Revert();
-        Assert.Equal([false, false], drafts.Take(2).Select(d => d.Dirty));
+        // A reverted draft is clean and not written; IDENTITY.md goes back to its full template.
+        drafts[0].Draft = "本地改写";
+        drafts[0].Revert();
+        drafts[1].AdoptTemplate();
+        Assert.Equal([false, true], drafts.Take(2).Select(d => d.Dirty));
         var agents = File.GetLastWriteTimeUtc(drafts[0].Path);
         await installation.Service.SaveDocumentsAsync(id, drafts);
         Assert.Equal(agents, File.GetLastWriteTimeUtc(drafts[0].Path));
         Assert.Equal(draft.Draft, File.ReadAllText(user));
         Assert.Equal((draft.Draft, Files.Hash(user), false), (draft.Saved, draft.OriginalHash, draft.Dirty));
         Assert.Equal(Files.Hash(user), installation.Service.GetManaged(id).SavedHashes["USER.md"]);
-        Assert.Equal("已保存，待重新加载", Load()[2].Status);
+        // The same drafts, not reloaded, read what a fresh load reads.
+        Assert.Equal(["与模板一致", "与模板一致", "与模板不同"], drafts.Select(d => d.Status));
+        Assert.Equal(drafts.Select(d => d.Status), Load().Select(d => d.Status));
     }
 
     [Fact]
