@@ -201,7 +201,7 @@ public sealed class OpenClawAdapter
     public static JsonObject AccountPatch(string key,AgentIdentity identity,string token,string server)=>new()
         {["channels"]=new JsonObject{["rscomchat"]=new JsonObject{["enabled"]=true,["accounts"]=new JsonObject{[key]=new JsonObject
         {["dmPolicy"]="open",["tenantGuid"]=identity.TenantGuid,["username"]=identity.Username,["password"]=token,["server"]=server,["port"]=5222,
-        ["tlsMode"]="none",["allowSelfSignedTls"]=true,["omemoEnabled"]=false,["blockStreaming"]=false,["allowFrom"]=new JsonArray("*")}}}}};
+        ["tlsMode"]="starttls",["allowSelfSignedTls"]=false,["omemoEnabled"]=false,["blockStreaming"]=false,["allowFrom"]=new JsonArray("*")}}}}};
     public static void AddIdentityPatch(JsonObject patch,JsonObject root,string id,AgentIdentity identity)
     {
         var agent=(JsonObject)Agents(root).Single(a=>a.AgentId==id).Agent.DeepClone();

@@ -28,6 +28,7 @@ public class AgentJobTests
         using var _ = installation;
         var config = installation.ReadConfig();
         Assert.Equal(("token-alice", "t1", "alice", "chat.test"), ((string?)Account(installation, id)["password"], (string?)Account(installation, id)["tenantGuid"], (string?)Account(installation, id)["username"], (string?)Account(installation, id)["server"]));
+        Assert.Equal(("starttls", false), ((string?)Account(installation, id)["tlsMode"], (bool?)Account(installation, id)["allowSelfSignedTls"]));
         var agent = Assert.Single(config["agents"]!["list"]!.AsArray())!;
         Assert.Equal((id, "小爱", "alice"), ((string?)agent["id"], (string?)agent["name"], (string?)agent["identity"]!["name"]));
         var binding = Assert.Single(config["bindings"]!.AsArray())!;
