@@ -301,8 +301,8 @@ public static class MarkdownPreview
         StringBuilder? code = null;
         void CodeBlock()
         {
-            // TrimEnd drops the trailing newline that AppendLine adds to the last code line.
-            document.Blocks.Add(new Paragraph(new Run(code!.ToString().TrimEnd('\n')))
+            // TrimEnd drops the trailing line end ("\r\n" on Windows) that AppendLine adds to the last code line.
+            document.Blocks.Add(new Paragraph(new Run(code!.ToString().TrimEnd('\r', '\n')))
             {
                 FontFamily = new FontFamily("Consolas, Microsoft YaHei UI"),
                 FontSize = 12,
