@@ -7,7 +7,7 @@ public sealed partial class AgentService : IDisposable
 {
     /// <summary>
     /// Partial class split across two files: this part holds state, locking, registry access and
-    /// the transaction wrapper; the operations live in the other part.
+    /// the transaction wrapper; the operations live in AgentService.Operations.cs.
     /// </summary>
     public OpenClawAdapter Adapter { get; }
     public TemplateService Templates { get; }
