@@ -126,7 +126,7 @@ public sealed partial class AgentService : IDisposable
             // With more than one binding for an agent the account key is empty, so the account
             // lookup below finds nothing and the account fields fall back to defaults.
             var account = binding.Count() == 1 ? binding.First().AccountKey : "";
-            var accounts = OpenClawAdapter.Accounts(root)[account] as JsonObject;
+            var credential = OpenClawAdapter.Accounts(root)[account] as JsonObject;
             var workspaceValue = agents[0].Agent["workspace"]?.ToString() ?? "";
             var record = registry.Agents.SingleOrDefault(a => a.AgentId == binding.Key);
             var credentialReadable = true;
@@ -137,7 +137,7 @@ public sealed partial class AgentService : IDisposable
                 // workspace, so adoption is offered only when the workspace is consistent and
                 // unshared.
                 AssertWorkspace(root, record ?? new() { AgentId = binding.Key, Workspace = Files.Expand(workspaceValue) }, rowLocation.Agent);
-                credentialReadable = Directory.Exists(Files.Expand(workspaceValue)) && accounts?["password"]?.ToString().Length > 0;
+                credentialReadable = Directory.Exists(Files.Expand(workspaceValue)) && credential?["password"]?.ToString().Length > 0;
             }
             catch (Exception ex) when (ex is ManagerException or ArgumentException or IOException)
             {
@@ -153,8 +153,8 @@ public sealed partial class AgentService : IDisposable
                     : "文档状态待检查";
             }
             result.Add(new(binding.Key, account, workspaceValue, record?.Identity.Name ?? agents[0].Agent["name"]?.ToString() ?? binding.Key,
-                record?.Identity.Tenant ?? accounts?["tenantGuid"]?.ToString() ?? "未知租户", accounts?["username"]?.ToString() ?? "",
-                string.IsNullOrEmpty(accounts?["password"]?.ToString()) ? "未绑定" : "••••••••", docs, record?.ApplyStatus ?? "尚未纳入管理", record is not null, record is null && credentialReadable));
+                record?.Identity.Tenant ?? credential?["tenantGuid"]?.ToString() ?? "未知租户", credential?["username"]?.ToString() ?? "",
+                string.IsNullOrEmpty(credential?["password"]?.ToString()) ? "未绑定" : "••••••••", docs, record?.ApplyStatus ?? "尚未纳入管理", record is not null, record is null && credentialReadable));
         }
         // Registry entries with no matching config binding still appear, flagged as needing
         // inspection, so records are not silently hidden.

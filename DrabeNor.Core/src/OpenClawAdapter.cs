@@ -86,13 +86,13 @@ public sealed class OpenClawAdapter
             }
             var add=Run("添加命令能力",()=>RunAsync(token,"agents","add","--help"));
             var config=Run("配置命令能力",()=>RunAsync(token,"config","patch","--help"));
-            var bindings=Run("身份命令能力",()=>RunAsync(token,"agents","set-identity","--help"));
-            await Task.WhenAll(add,config,bindings);
+            var identity=Run("身份命令能力",()=>RunAsync(token,"agents","set-identity","--help"));
+            await Task.WhenAll(add,config,identity);
             var supported=(await add).Contains("--non-interactive",StringComparison.Ordinal) &&
                    (await add).Contains("--bind",StringComparison.Ordinal) &&
                    (await config).Contains("--dry-run",StringComparison.Ordinal) &&
                    (await config).Contains("--file",StringComparison.Ordinal) &&
-                   (await bindings).Contains("--agent",StringComparison.Ordinal);
+                   (await identity).Contains("--agent",StringComparison.Ordinal);
             token.ThrowIfCancellationRequested();
             if(supported&&cacheKey is not null) await Task.Run(()=>{try{Files.NoLinks(cachePath);Files.AtomicWrite(cachePath,Json.Serialize(new CapabilityCache(1,cacheKey,DateTimeOffset.UtcNow.AddDays(7))));}catch(Exception e) when(e is IOException or UnauthorizedAccessException or ManagerException){}},token);
             return supported;

@@ -28,23 +28,23 @@ public partial class App(bool diagnosticsOnly = false) : Application
         };
         try
         {
-            var base_ = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DrabeNor");
+            var dataRoot = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DrabeNor");
             var index = Array.IndexOf(e.Args, "--data-root");
-            if (index >= 0 && index + 1 < e.Args.Length) base_ = System.IO.Path.GetFullPath(e.Args[index + 1]);
-            Files.PrivateDirectory(base_);
+            if (index >= 0 && index + 1 < e.Args.Length) dataRoot = System.IO.Path.GetFullPath(e.Args[index + 1]);
+            Files.PrivateDirectory(dataRoot);
             var bundled = System.IO.Path.Combine(AppContext.BaseDirectory, "manager-config.json");
-            var config = ManagerConfig.Load(bundled, System.IO.Path.Combine(base_, $"manager-config.{(BuildConfiguration == "Debug" ? "Debug" : "Release")}.json"));
+            var config = ManagerConfig.Load(bundled, System.IO.Path.Combine(dataRoot, $"manager-config.{(BuildConfiguration == "Debug" ? "Debug" : "Release")}.json"));
             if (e.Args.Contains("--self-test"))
             {
-                var test = new MainWindow(config, base_, true); var content = (FrameworkElement)test.Content; content.Measure(new Size(1280, 780)); content.Arrange(new Rect(0, 0, 1280, 780)); content.UpdateLayout();
+                var test = new MainWindow(config, dataRoot, true); var content = (FrameworkElement)test.Content; content.Measure(new Size(1280, 780)); content.Arrange(new Rect(0, 0, 1280, 780)); content.UpdateLayout();
                 foreach (var name in TemplateService.Names) Files.Read(System.IO.Path.Combine(AppContext.BaseDirectory, "Templates", name));
-                Files.AtomicWrite(System.IO.Path.Combine(base_, "self-test.json"), Json.Serialize(new { ProductVersion, RuntimeArchitecture = RuntimeInformation.ProcessArchitecture.ToString(), ManagerUiInitialized = true, TemplateCount = TemplateService.Names.Length, BuildConfiguration, config.IdentityUrl, config.ChannelServer, config.AllowTestHttp, ClawSettingCount = ((MainViewModel)test.DataContext).ClawConfiguration.Items.Count, ClawConfigurationViewElementCreated = test.FindName("ConfigurationView") is ClawConfigurationView }));
+                Files.AtomicWrite(System.IO.Path.Combine(dataRoot, "self-test.json"), Json.Serialize(new { ProductVersion, RuntimeArchitecture = RuntimeInformation.ProcessArchitecture.ToString(), ManagerUiInitialized = true, TemplateCount = TemplateService.Names.Length, BuildConfiguration, config.IdentityUrl, config.ChannelServer, config.AllowTestHttp, ClawSettingCount = ((MainViewModel)test.DataContext).ClawConfiguration.Items.Count, ClawConfigurationViewElementCreated = test.FindName("ConfigurationView") is ClawConfigurationView }));
                 ((MainViewModel)test.DataContext).Dispose();
                 test.Close();
                 Shutdown(0);
                 return;
             }
-            var window_ = new MainWindow(config, base_); MainWindow = window_; window_.Show();
+            var window = new MainWindow(config, dataRoot); MainWindow = window; window.Show();
         }
         catch (Exception ex) { MessageBox.Show(SafeError(ex), "面板启动失败"); Shutdown(1); }
     }

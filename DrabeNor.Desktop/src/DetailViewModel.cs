@@ -415,13 +415,13 @@ public sealed class DetailViewModel : Bindable
     }
     public string Heading => agent.Identity.Name;
     public string IdentitySummary => $"{agent.Identity.Tenant}　·　{agent.Identity.Username}　·　主人：{agent.Identity.Owner}";
-    public string IdentityDetails => $"智能体部门：{D(agent.Identity.DepartmentName)}（ID：{D(agent.Identity.DepartmentId)}）　职位：{D(agent.Identity.Position)}\n" +
-                                     $"主人账号：{D(agent.Identity.OwnerUsername)}　部门：{D(agent.Identity.OwnerDepartmentName)}（ID：{D(agent.Identity.OwnerDepartmentId)}）　职位：{D(agent.Identity.OwnerPosition)}\n" +
+    public string IdentityDetails => $"智能体部门：{Display(agent.Identity.DepartmentName)}（ID：{Display(agent.Identity.DepartmentId)}）　职位：{Display(agent.Identity.Position)}\n" +
+                                     $"主人账号：{Display(agent.Identity.OwnerUsername)}　部门：{Display(agent.Identity.OwnerDepartmentName)}（ID：{Display(agent.Identity.OwnerDepartmentId)}）　职位：{Display(agent.Identity.OwnerPosition)}\n" +
                                      $"身份查询：{agent.QueriedAt.ToLocalTime():yyyy-MM-dd HH:mm:ss}　模板版本：{agent.TemplateVersion}　{agent.ApplyStatus}";
     /// <summary>
     /// Shows a placeholder for empty identity fields.
     /// </summary>
-    private static string D(string text) => text.Length > 0 ? text : "未设置";
+    private static string Display(string text) => text.Length > 0 ? text : "未设置";
     public string Workspace => "工作区：" + agent.Workspace;
     public ICommand ReadCommand { get; }
     public ICommand EditCommand { get; }
