@@ -108,7 +108,7 @@ public sealed class ClawConfigurationViewModel : Bindable, IDisposable
             Changed(nameof(ConfigPath));
             Feedback = current.Items.Any(i => i.Error.Length > 0)
                 ? "部分配置格式异常，可查看各项说明；一键应用已暂停，其他有效项仍可单独应用。"
-                : $"已读取当前配置，{current.Items.Count(i => i.IsRecommended)} / 5 项符合推荐。";
+                : $"已读取当前配置，{current.Items.Count(i => i.IsRecommended)} / {current.Items.Count} 项符合推荐。";
         }
         catch (OperationCanceledException) when (disposed) { }
         catch (Exception error)
