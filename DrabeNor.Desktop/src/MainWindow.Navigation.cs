@@ -208,7 +208,7 @@ public partial class MainWindow : Window
         DialogOverlay.Visibility = Visibility.Visible;
         RootPage.IsEnabled = false;
         UpdateNavigation();
-        ((Button)DialogButtons.Children[^1]).Focus();
+        DialogButtons.Children[^1].Focus();
         return dialog.Task;
     }
 
@@ -313,8 +313,7 @@ public static class MarkdownPreview
             });
         }
 
-        // Text is split on '\n' alone, so Files.Normalize presumably leaves no '\r' before a line
-        // end.
+        // Files.Normalize leaves no '\r', so the text is split on '\n' alone.
         foreach (string rawLine in Files.Normalize(text).Split('\n'))
         {
             if (rawLine.TrimStart().StartsWith("```", StringComparison.Ordinal))
