@@ -81,9 +81,9 @@ public sealed partial class AgentService
         await SerialAsync(async () =>
         {
             var (root, hash) = Adapter.ReadSnapshot();
-            var binding = OpenClawAdapter.Bindings(root).Where(b => b.AgentId == id).ToArray();
-            if (binding.Length != 1) throw new ManagerException("binding 不唯一。");
-            var account = binding[0].AccountKey;
+            var bindings = OpenClawAdapter.Bindings(root).Where(b => b.AgentId == id).ToArray();
+            if (bindings.Length != 1) throw new ManagerException("binding 不唯一。");
+            var account = bindings[0].AccountKey;
             var location = OpenClawAdapter.Locate(root, id, account);
             var agent = location.Agent; var creds = location.Credential;
             // Without a new token, the stored one is queried again; an empty string is sent if
